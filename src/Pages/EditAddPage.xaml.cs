@@ -65,6 +65,15 @@ namespace WaypointMgr.Pages {
                     await App.Instance.BarPage.MyPointsNavPage.PushAsync(new WaypointDetailPage(newPoint, App.Instance.BarPage.MyPointsPage.PointList));
                 }
             }
+            else if (CheckInput()) {
+                EditPoint.Name = EditName.Text;
+                EditPoint.Latitude = EditLatitude.Text;
+                EditPoint.Longitude = EditLongitude.Text;
+                EditPoint.Description = AppUtils.EmptyIfNull(EditDescription.Text);
+                // Stored over its row: the point keeps its UniqueName.
+                await App.Database.DB.InsertOrReplaceAsync(EditPoint);
+                await this.Navigation.PopAsync();
+            }
         }
         
         //Check input to make sure it is valid

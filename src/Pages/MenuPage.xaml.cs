@@ -70,7 +70,7 @@ namespace WaypointMgr.Pages
             {
                 Points = await App.Instance.RecentPointsCollection(),
                 Source = "Recent Points",
-                Type = WaypointList.ListType.RECENT
+                Type = WaypointListType.Recents
             };
             await Navigation.PushAsync(new ListPage(pList));
         }

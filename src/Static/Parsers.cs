@@ -31,8 +31,10 @@ namespace WaypointMgr.Static
                 // The root element's namespace qualifies every child lookup, so the name,
                 // description and Point elements must share the document's default namespace.
                 XNamespace xmlns = xmlReader.NamespaceURI;
-                while (xmlReader.Read())
+                bool onNextNode = false;
+                while (onNextNode || xmlReader.Read())
                 {
+                    onNextNode = false;
                     // This compares the qualified name, so only an unprefixed Placemark element is
                     // picked up.
                     if (xmlReader.Name == "Placemark")
@@ -42,6 +44,8 @@ namespace WaypointMgr.Static
                         try
                         {
                             XElement placemark = (XElement)XNode.ReadFrom(xmlReader);
+                            // ReadFrom leaves the reader on the node after the element.
+                            onNextNode = true;
 
                             Waypoint wp = WaypointFromKmlPlacemark(placemark, xmlns, fileName);
                             tempList.Add(wp);
@@ -60,6 +64,10 @@ namespace WaypointMgr.Static
                         {
                             destinationList.AddRange(copiedList);
                         });
+                        if (waypointStore != null)
+                        {
+                            waypointStore.SavePointsSync(copiedList);
+                        }
                         tempList.Clear();
                     }
                 }
@@ -100,8 +108,10 @@ namespace WaypointMgr.Static
             {
                 xmlReader.MoveToContent();
                 XNamespace xmlns = xmlReader.NamespaceURI;
-                while (xmlReader.Read())
+                bool onNextNode = false;
+                while (onNextNode || xmlReader.Read())
                 {
+                    onNextNode = false;
                     // This compares the qualified name, so only an unprefixed wpt element is
                     // picked up.
                     if (xmlReader.Name == "wpt")
@@ -109,6 +119,7 @@ namespace WaypointMgr.Static
                         try
                         {
                             XElement wpt = (XElement)XNode.ReadFrom(xmlReader);
+                            onNextNode = true;
                             Waypoint wp = WaypointFromGpxWpt(wpt, xmlns, fileName);
                             tempList.Add(wp);
 
@@ -122,6 +133,10 @@ namespace WaypointMgr.Static
                         {
                             destinationList.AddRange(copiedList);
                         });
+                        if (waypointStore != null)
+                        {
+                            waypointStore.SavePointsSync(copiedList);
+                        }
                         tempList.Clear();
                     }
                 }

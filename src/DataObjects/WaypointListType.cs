@@ -1,0 +1,8 @@
+namespace WaypointMgr.DataObjects
+{
+    public enum WaypointListType
+    {
+        Recents,
+        File
+    }
+}
