@@ -23,7 +23,7 @@ namespace Xamarin.Forms.Platform.Headless
         /// </summary>
         public static void Init(string dataFolder)
         {
-            Device.PlatformServices = new HeadlessPlatformServices();
+            Device.PlatformServices = new HeadlessPlatformServices(dataFolder);
             DependencyService.RegisterSingleton<ISystemResourcesProvider>(new SystemResources());
             DependencyService.RegisterSingleton<IDeserializer>(new PropertiesFile(Path.Combine(dataFolder, "Properties.json")));
             MessagingCenter.Unsubscribe<Page, AlertArguments>(AlertSubscriber, Page.AlertSignalName);
@@ -124,6 +124,13 @@ namespace Xamarin.Forms.Platform.Headless
                 { NamedSize.Subtitle, 20 }, { NamedSize.Caption, 12 }
             };
 
+            readonly string dataFolder;
+
+            public HeadlessPlatformServices(string dataFolder)
+            {
+                this.dataFolder = dataFolder;
+            }
+
             public bool IsInvokeRequired => false;
 
             public string RuntimePlatform => "Headless";
@@ -158,11 +165,34 @@ namespace Xamarin.Forms.Platform.Headless
 
             public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
 
-            public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+            // UriImageSource makes its cache folder when the type is first used; no image is loaded here.
+            public IIsolatedStorageFile GetUserStoreForApplication() => new AppStore(dataFolder);
 
             public void OpenUriAction(Uri uri) => throw new NotSupportedException();
 
             public void QuitApplication() => throw new NotSupportedException();
+        }
+
+        class AppStore : IIsolatedStorageFile
+        {
+            readonly string root;
+
+            public AppStore(string root)
+            {
+                this.root = root;
+            }
+
+            public Task CreateDirectoryAsync(string path) => Task.FromResult(Directory.CreateDirectory(Path.Combine(root, path)));
+
+            public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Path.Combine(root, path)));
+
+            public Task<bool> GetFileExistsAsync(string path) => throw new NotSupportedException();
+
+            public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => throw new NotSupportedException();
+
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => throw new NotSupportedException();
+
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => throw new NotSupportedException();
         }
 
         class SystemResources : ISystemResourcesProvider
