@@ -56,8 +56,9 @@ namespace WaypointMgr.Host
 
             ListPage page = null;
             Stopwatch waited = Stopwatch.StartNew();
-            while ((page = args.Length > 0 ? app.BarPage.FilesNavPage.CurrentPage as ListPage : app.BarPage.MyPointsPage)?.PointList == null
-                && waited.Elapsed < LoadTimeout)
+            // The page has its points once its title, bound to the list's source, shows them.
+            while (!((page = args.Length > 0 ? app.BarPage.FilesNavPage.CurrentPage as ListPage : app.BarPage.MyPointsPage)?.PointList is WaypointList list
+                && page.Title == list.Source) && waited.Elapsed < LoadTimeout)
             {
                 Thread.Sleep(50);
             }

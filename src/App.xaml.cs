@@ -224,7 +224,8 @@ namespace WaypointMgr
 
         public void InitAds()
         {
-            if(AdsEnabled && !PromptAdConsent)
+            // Once the consent is asked, the prompt no longer holds the ads back.
+            if(AdsEnabled && (!PromptAdConsent || CurrentPreferences.AdConsentRequested))
             {
                 IAdsManager adsManager = DependencyService.Get<IAdsManager>();
                 adsManager.InitializeAds();

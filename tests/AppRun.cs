@@ -62,10 +62,16 @@ namespace WaypointMgr.Tests
             return Program.Main(args);
         }
 
-        public void Start()
+        /// <summary>Creates the app as a new process would, without starting it.</summary>
+        public App Create()
         {
             NewProcess();
-            Program.Setup().SendStart();
+            return Program.Setup();
+        }
+
+        public void Start()
+        {
+            Create().SendStart();
             WaitFor(() => Bar.MyPointsPage.PointList != null);
             // The purchase sync at start updates the ads a moment later.
             Thread.Sleep(400);

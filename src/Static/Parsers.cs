@@ -188,6 +188,7 @@ namespace WaypointMgr.Static
                 Longitude = AppUtils.EmptyIfNull(lonStr),
                 Latitude = AppUtils.EmptyIfNull(latStr),
                 Altitude = AppUtils.EmptyIfNull(eleStr),
+                Time = AppUtils.EmptyIfNull(timeStr),
                 SourceFile = AppUtils.EmptyIfNull(fileName),
 
                 Comment = AppUtils.EmptyIfNull(cmtStr)
