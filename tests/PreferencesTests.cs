@@ -25,9 +25,9 @@ namespace WaypointMgr.Tests
             run.Bar.CurrentPage = run.Bar.SettingsNavPage;
             IapButton(run.Bar.MainPreferencesPage).SendPressed();
             WaitFor(() => IapButton(run.Bar.MainPreferencesPage).Text == "Purchases Synced");
-            // The app updates its ads 250 ms after the sync.
-            Thread.Sleep(400);
         }
+
+        static void WaitForAdFree(AppRun run) => WaitFor(() => !run.App.AdsEnabled && run.Bar.Children.Count == 3);
 
         static Page AppInfo(AppRun run)
         {
@@ -101,6 +101,8 @@ namespace WaypointMgr.Tests
                 Click(run.Bar.PurchasePage, "Purchase");
                 Thread.Sleep(1000);
                 Restore(run);
+                // The app updates its ads 250 ms after the sync.
+                Thread.Sleep(1000);
                 Assert.True(run.App.AdsEnabled);
                 Assert.Equal(4, run.Bar.Children.Count);
                 Assert.False(PremiumOwned());
@@ -116,8 +118,7 @@ namespace WaypointMgr.Tests
                 try
                 {
                     Restore(run);
-                    Assert.False(run.App.AdsEnabled);
-                    Assert.Equal(3, run.Bar.Children.Count);
+                    WaitForAdFree(run);
                     ListPage list = (ListPage)run.OpenFile(run.WriteFile("a.gpx", Gpx(Wpt("Hut", "46.5", "7.5"))));
                     Assert.Empty(list.FindByName<Grid>("PageGrid").Children.OfType<AdMobView>());
 
@@ -140,8 +141,8 @@ namespace WaypointMgr.Tests
             {
                 CrossInAppBilling.Current.SetOwned(IapManager.PREMIUMSKU, true);
                 Restore(run);
+                WaitForAdFree(run);
                 CrossInAppBilling.Current.SetOwned(IapManager.PREMIUMSKU, false);
-                Assert.Equal(3, run.Bar.Children.Count);
                 Page info = AppInfo(run);
                 run.Answer("Yes");
                 TapText(info, "Build Type: DEBUG");
@@ -165,10 +166,11 @@ namespace WaypointMgr.Tests
                     Assert.False(onboarding.FindByName<StackLayout>("AdConsentStack").IsVisible);
                     onboarding.FindByName<Switch>("AgeSwitch").IsToggled = true;
                     Assert.True(onboarding.FindByName<StackLayout>("AdConsentStack").IsVisible);
-                    int adsStarted = AdsStarted(run);
+                    // The purchase sync at start starts the ads once; the choice starts them again.
+                    WaitFor(() => AdsStarted(run) == 1);
                     Click(onboarding, choice);
                     Assert.Empty(run.App.MainPage.Navigation.ModalStack);
-                    Assert.Equal(adsStarted + 1, AdsStarted(run));
+                    Assert.Equal(2, AdsStarted(run));
                     AppPreferences prefs = run.App.CurrentPreferences;
                     Assert.Equal((true, choice == "Show personalized ads"), (prefs.AdConsentRequested, prefs.PersonalizedAdConsent));
 
