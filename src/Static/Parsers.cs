@@ -57,8 +57,8 @@ namespace WaypointMgr.Static
                     // reaches exactly BATCH_SIZE and then starts again from zero.
                     if (tempList.Count == BATCH_SIZE)
                     {
-                        // The copy is needed because tempList is cleared on the next line, before
-                        // the queued main-thread action runs.
+                        // The copy is needed because tempList is cleared below, before the queued
+                        // main-thread action runs.
                         var copiedList = tempList.ToList();
                         Device.BeginInvokeOnMainThread(() =>
                         {
