@@ -48,8 +48,7 @@ namespace Xamarin.Forms.Platform.Headless
             app.ModalPopped += (sender, e) =>
             {
                 e.Modal.SendDisappearing();
-                IReadOnlyList<Page> modals = app.NavigationProxy.ModalStack;
-                (modals.Count > 0 ? modals[modals.Count - 1] : app.MainPage).SendAppearing();
+                TopPage(app).SendAppearing();
             };
             app.MainPage.SendAppearing();
         }
@@ -89,13 +88,19 @@ namespace Xamarin.Forms.Platform.Headless
             }
         }
 
+        /// <summary>The top modal page, or the main page when no modal page is shown.</summary>
+        static Page TopPage(Application app)
+        {
+            IReadOnlyList<Page> modals = app.NavigationProxy.ModalStack;
+            return modals.Count > 0 ? modals[modals.Count - 1] : app.MainPage;
+        }
+
         static bool IsShown(Page page)
         {
             switch (page.Parent)
             {
                 case Application app:
-                    IReadOnlyList<Page> modals = app.NavigationProxy.ModalStack;
-                    return page == (modals.Count > 0 ? modals[modals.Count - 1] : app.MainPage);
+                    return page == TopPage(app);
                 case TabbedPage tabs:
                     return tabs.CurrentPage == page && IsShown(tabs);
                 case NavigationPage nav:

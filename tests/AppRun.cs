@@ -139,6 +139,14 @@ namespace WaypointMgr.Tests
             return FilesTop;
         }
 
+        /// <summary>Taps a row of a list on the Files tab, which opens the point's detail page.</summary>
+        public Page OpenRow(ListPage list, int row)
+        {
+            list.FindByName<ListView>("MainListView").NotifyRowTapped(row, null);
+            WaitFor(() => FilesTop is WaypointDetailPage);
+            return FilesTop;
+        }
+
         /// <summary>Selects the My Points tab, which reloads its list.</summary>
         public WaypointList ShowMyPoints()
         {

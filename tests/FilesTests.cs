@@ -139,14 +139,12 @@ namespace WaypointMgr.Tests
             using (AppRun run = AppRun.Started())
             {
                 ListPage list = (ListPage)run.OpenFile(run.WriteFile("a.gpx", Gpx(Wpt("A", "1", "2"), Wpt("B", "3", "4"), Wpt("C", "5", "6"))));
-                ListView view = list.FindByName<ListView>("MainListView");
                 foreach (int row in new[] { 0, 2 })
                 {
-                    view.NotifyRowTapped(row, null);
-                    WaitFor(() => run.FilesTop is WaypointDetailPage);
+                    run.OpenRow(list, row);
                     run.Back(run.Bar.FilesNavPage);
                 }
-                Tap(((Grid)Row(view, 1)).Children[1]);
+                Tap(((Grid)Row(list.FindByName<ListView>("MainListView"), 1)).Children[1]);
                 run.Back(run.Bar.FilesNavPage);
                 TapText(run.Bar.FilesPage, "Recent Points");
                 WaitFor(() => run.FilesTop is ListPage);

@@ -13,13 +13,6 @@ namespace WaypointMgr.Tests
     {
         static string Text(Page page, string name) => page.FindByName<Label>(name).Text;
 
-        static Page OpenRow(AppRun run, ListPage list, int row)
-        {
-            list.FindByName<ListView>("MainListView").NotifyRowTapped(row, null);
-            WaitFor(() => run.FilesTop is WaypointDetailPage);
-            return run.FilesTop;
-        }
-
         static EditAddPage NewPoint(AppRun run)
         {
             StackLayout add = run.Bar.MyPointsPage.FindByName<StackLayout>("AddLocationButton");
@@ -43,7 +36,7 @@ namespace WaypointMgr.Tests
             {
                 ListPage list = (ListPage)run.OpenFile(run.WriteFile("a.gpx", Gpx("<wpt lat=\"46.5\" lon=\"7.5\"><ele>2061</ele><time>2020-06-01T08:00:00Z</time><name>Hut</name>"
                     + "<desc>&lt;b&gt;Stone&lt;/b&gt; hut</desc><cmt>Open in summer</cmt></wpt>")));
-                Page detail = OpenRow(run, list, 0);
+                Page detail = run.OpenRow(list, 0);
                 Assert.Equal("Hut", detail.Title);
                 Assert.Equal(new[] { "46.5", "7.5", "2061", "2020-06-01T08:00:00Z", "<b>Stone</b> hut", "Open in summer", "a.gpx" },
                     new[] { "Latitude", "Longitude", "Altitude", "Time", "Description", "Comment", "SourceFile" }.Select(n => Text(detail, n + "Label")));
@@ -51,7 +44,7 @@ namespace WaypointMgr.Tests
 
                 run.Back(run.Bar.FilesNavPage);
                 run.Bar.MainPreferencesPage.FindByName<SwitchCell>("htmlPref").On = true;
-                Assert.Equal("Stone hut", Text(OpenRow(run, list, 0), "DescriptionLabel"));
+                Assert.Equal("Stone hut", Text(run.OpenRow(list, 0), "DescriptionLabel"));
             }
         }
 
@@ -63,7 +56,7 @@ namespace WaypointMgr.Tests
                 ListPage list = (ListPage)run.OpenFile(run.WriteFile("a.gpx", Gpx(Wpt("Hut", "46.5", "7.5"), Wpt("Pass", "46.6", "7.6"))));
                 Tap(((Grid)Row(list.FindByName<ListView>("MainListView"), 1)).Children[1]);
                 Assert.Equal("Pass", run.App.RecentPoints[0].Name);
-                Page detail = OpenRow(run, list, 0);
+                Page detail = run.OpenRow(list, 0);
                 Click(detail, "Navigate");
                 Click(detail, "Open in Maps");
                 run.Bar.MainPreferencesPage.FindByName<SwitchCell>("googleMapsPref").On = true;
@@ -109,7 +102,7 @@ namespace WaypointMgr.Tests
                 ListPage list = (ListPage)run.OpenFile(run.WriteFile("a.gpx", Gpx(Wpt("Hut", "46.5", "7.5"))));
                 run.Answer("Yes");
                 Menu(list, "Save All Points");
-                Page detail = OpenRow(run, list, 0);
+                Page detail = run.OpenRow(list, 0);
                 Menu(detail, "Edit");
                 WaitFor(() => run.FilesTop is EditAddPage);
                 Fill(run.FilesTop, "Hut 2", "46.5", "7.5");
