@@ -60,6 +60,11 @@ namespace WaypointMgr.Host
             while (!((page = args.Length > 0 ? app.BarPage.FilesNavPage.CurrentPage as ListPage : app.BarPage.MyPointsPage)?.PointList is WaypointList list
                 && page.Title == list.Source) && waited.Elapsed < LoadTimeout)
             {
+                if (app.BarPage.FilesNavPage.CurrentPage is ErrorPage error)
+                {
+                    Console.Error.WriteLine(error.ErrorDetailText);
+                    return 1;
+                }
                 Thread.Sleep(50);
             }
             if (page?.PointList == null)

@@ -81,12 +81,25 @@ namespace WaypointMgr
                     var tempFileListPage = new ListPage();
 					BarPage.FilesNavPage.PushAsync(tempFileListPage);
                     // The catch below only covers creating and pushing the page. An exception
-                    // thrown inside this task does not reach it.
+                    // thrown inside this task is caught in it, and shows the same error page.
                     Task.Run(async () => 
                     {
-                        tempFileListPage.PointList = await WaypointList.LoadFileFromStream(InFile.FileName, InFile.IncomingFileStream);
+                        try
+                        {
+                            var pointList = await WaypointList.LoadFileFromStream(InFile.FileName, InFile.IncomingFileStream);
 
-                        UpdateRecentFilesList(InFile.FileName);
+                            // The page and the recent files are bound to the view, so they change on
+                            // the main thread, which runs this once OnStart has loaded the recents.
+                            Device.BeginInvokeOnMainThread(() =>
+                            {
+                                tempFileListPage.PointList = pointList;
+                                UpdateRecentFilesList(InFile.FileName);
+                            });
+                        }
+                        catch (Exception)
+                        {
+                            Device.BeginInvokeOnMainThread(() => BarPage.FilesNavPage.PushAsync(new ErrorPage("Error", "Could Not Parse Specified file. Please check file for errors and try again")));
+                        }
                     });
                     
                     
@@ -377,13 +390,13 @@ namespace WaypointMgr
             }
             else
             {
-                // Eviction happens only when the count equals the limit exactly. For example, with
-                // a limit of 5 and 5 entries, index 4 is dropped and the new name goes in at 0,
-                // leaving 5. A list already longer than the limit is not trimmed.
-                if (RecentFiles.Count == CurrentPreferences.NumberOfRecentFiles)
+                // The oldest entries are dropped until there is room for the new one. For example,
+                // with a limit of 5 and 5 entries, index 4 is dropped and the new name goes in at 0,
+                // leaving 5. A list longer than a lowered limit is trimmed to it.
+                while (RecentFiles.Count >= CurrentPreferences.NumberOfRecentFiles)
                 {
                     var lastFileName = RecentFiles.Last();
-                    RecentFiles.RemoveAt(CurrentPreferences.NumberOfRecentFiles - 1);
+                    RecentFiles.RemoveAt(RecentFiles.Count - 1);
 					// The evicted file's stored data is removed in the background. This uses
 					// _database directly, which LoadWaypointStore sets in OnStart.
 					Task.Run(async () => await _database.RemoveFile(lastFileName));
@@ -452,9 +465,9 @@ namespace WaypointMgr
                 }
                 else
                 {
-                    // Stops at the first stored name that has no matching waypoint, so any names
-                    // after it are left out of the result even if their points exist.
-                    break;
+                    // A name whose point is no longer stored is skipped, and the names after it
+                    // still count.
+                    continue;
                 }
             }
             return returnCollection;

@@ -121,13 +121,13 @@ namespace WaypointMgr.Tests
             "<?xml version=\"1.0\"?><gpx version=\"1.1\" xmlns=\"http://www.topografix.com/GPX/1/1\">\n" + string.Join("\n", wpts) + "\n</gpx>";
 
         public static string Wpt(string name, string lat, string lon, string desc = "") =>
-            $"<wpt lat=\"{lat}\" lon=\"{lon}\"><name>{name}</name><desc>{desc}</desc></wpt>";
+            $"<wpt lat=\"{lat}\" lon=\"{lon}\"><ele>100</ele><name>{name}</name><desc>{desc}</desc></wpt>";
 
         public static string Kml(params string[] placemarks) =>
             "<?xml version=\"1.0\"?><kml xmlns=\"http://www.opengis.net/kml/2.2\"><Document>\n" + string.Join("\n", placemarks) + "\n</Document></kml>";
 
         public static string Placemark(string name, string lon, string lat) =>
-            $"<Placemark><name>{name}</name><Point><coordinates>{lon},{lat},0</coordinates></Point></Placemark>";
+            $"<Placemark><name>{name}</name><Point><coordinates>{lon},{lat},100</coordinates></Point></Placemark>";
 
         /// <summary>Files > Open New File, answering the picker with path.</summary>
         public Page OpenFile(string path)

@@ -26,7 +26,7 @@ namespace WaypointMgr.Tests
                     ListPage list = Assert.IsType<ListPage>(run.OpenFile(path));
                     Assert.Equal(Path.GetFileName(path), list.Title);
                     Waypoint point = Assert.Single(list.PointList.Points);
-                    Assert.Equal(("Hut", "46.5", "7.5"), (point.Name, point.Latitude, point.Longitude));
+                    Assert.Equal(("Hut", "46.5", "7.5", "100"), (point.Name, point.Latitude, point.Longitude, point.Altitude));
                     Assert.Equal(Path.GetFileName(path), run.App.RecentFiles[0]);
                     run.Back(run.Bar.FilesNavPage);
                 }
@@ -149,6 +149,13 @@ namespace WaypointMgr.Tests
                 TapText(run.Bar.FilesPage, "Recent Points");
                 WaitFor(() => run.FilesTop is ListPage);
                 Assert.Equal(new[] { "B", "C", "A" }, Names(((ListPage)run.FilesTop).PointList.Points));
+
+                // A recent point that is no longer stored is left out, and the others stay.
+                run.Back(run.Bar.FilesNavPage);
+                App.Database.DB.DeleteAsync(list.PointList.Points[1]).Wait();
+                TapText(run.Bar.FilesPage, "Recent Points");
+                WaitFor(() => run.FilesTop is ListPage);
+                Assert.Equal(new[] { "C", "A" }, Names(((ListPage)run.FilesTop).PointList.Points));
             }
         }
 
@@ -196,6 +203,10 @@ namespace WaypointMgr.Tests
                 string gpx = Gpx(Enumerable.Range(0, 2500).Select(i => Wpt("W" + i, "1", i.ToString())).ToArray());
                 Assert.Equal(2500, ((ListPage)run.OpenFile(run.WriteFile("big.gpx", gpx))).PointList.Points.Count);
                 Assert.Equal(2500, Stored("big.gpx").Count);
+                run.Back(run.Bar.FilesNavPage);
+                string kml = Kml(Enumerable.Range(0, 2500).Select(i => Placemark("K" + i, i.ToString(), "1")).ToArray());
+                Assert.Equal(2500, ((ListPage)run.OpenFile(run.WriteFile("big.kml", kml))).PointList.Points.Count);
+                Assert.Equal(2500, Stored("big.kml").Count);
             }
         }
     }

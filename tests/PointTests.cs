@@ -121,10 +121,14 @@ namespace WaypointMgr.Tests
         {
             using (AppRun run = AppRun.Started())
             {
+                EditAddPage edit = NewPoint(run);
+                Click(edit, "Obtain From GPS");
+                Assert.Contains("Alert: Error\nCould not obtain your location, try again.\n", run.Output.ToString());
+                Assert.False(edit.FindByName<Image>("StaticMapsImage").IsVisible);
+
                 Environment.SetEnvironmentVariable(Xamarin.Essentials.Geolocation.PositionSetting, "46.25,7.125");
                 try
                 {
-                    EditAddPage edit = NewPoint(run);
                     Click(edit, "Obtain From GPS");
                     WaitFor(() => edit.FindByName<Image>("StaticMapsImage").IsVisible);
                     Assert.Equal(("46.25", "7.125"), (edit.FindByName<Entry>("EditLatitude").Text, edit.FindByName<Entry>("EditLongitude").Text));

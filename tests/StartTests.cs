@@ -28,5 +28,16 @@ namespace WaypointMgr.Tests
                 Assert.Same(run.Bar.FilesNavPage, run.Bar.CurrentPage);
             }
         }
+
+        [Fact]
+        public void OpenWithABrokenFileShowsTheErrorPage()
+        {
+            using (AppRun run = new AppRun())
+            {
+                Assert.Equal(1, run.Main(run.WriteFile("broken.gpx", "<gpx><wpt lat=1 lon=2/></gpx>")));
+                Assert.IsType<Pages.ErrorPage>(run.FilesTop);
+                Assert.Empty(run.App.RecentFiles);
+            }
+        }
     }
 }

@@ -143,7 +143,17 @@ namespace WaypointMgr.Pages {
         //Obtain current location via GPS
         private async void GPSButton_Clicked(object sender, EventArgs e) {
             if (await AppUtils.InitGPSPermission()) {
-                var location = await Geolocation.GetLocationAsync();
+                Location location = null;
+                try {
+                    location = await Geolocation.GetLocationAsync();
+                }
+                catch (Exception) {
+                }
+                // There is no location when the location services are off or have no fix.
+                if (location == null) {
+                    await DisplayAlert("Error", "Could not obtain your location, try again.", "OK");
+                    return;
+                }
 
                 double latitude = location.Latitude;
                 double longitude = location.Longitude;

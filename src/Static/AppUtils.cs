@@ -84,7 +84,7 @@ namespace WaypointMgr.Static
         /// Lazy: nothing is read until enumerated, and it advances the caller's reader. The first
         /// check yields an element the reader already sits on, since ReadToNextSibling only looks
         /// past the current node. XNode.ReadFrom moves the reader beyond the element it returns, so
-        /// each sibling search starts after it.
+        /// a sibling written right after it is yielded as it stands before any search.
         /// </summary>
         public static IEnumerable<XElement> ReadXmlElements(this XmlReader reader, XName elementName)
         {
@@ -92,7 +92,8 @@ namespace WaypointMgr.Static
             if (reader.Name == elementName.LocalName && reader.NamespaceURI == elementName.NamespaceName)
                 yield return (XElement)XNode.ReadFrom(reader);
 
-            while (reader.ReadToNextSibling(elementName.LocalName, elementName.NamespaceName))
+            while ((reader.NodeType == XmlNodeType.Element && reader.LocalName == elementName.LocalName && reader.NamespaceURI == elementName.NamespaceName)
+                || reader.ReadToNextSibling(elementName.LocalName, elementName.NamespaceName))
                 yield return (XElement)XNode.ReadFrom(reader);
         }
 
@@ -220,12 +221,12 @@ namespace WaypointMgr.Static
         const string MAPS_URL_BASE = "https://maps.googleapis.com/maps/api/staticmap?";
 
         /// <summary>
-        /// Inputs are concatenated unescaped, and name becomes the marker label. Example: latitude
+        /// Inputs are concatenated, and the escaped name becomes the marker label. Example: latitude
         /// "52.1", longitude "4.3", size "180x180" gives
         /// "center=52.1,4.3&amp;zoom=13&amp;size=180x180&amp;markers=color:red|label:&lt;name&gt;|52.1,4.3".
         /// </summary>
         public static string GenerateMapsImageURL(string latitude, string longitude, string name, string size) {
-            return "https://maps.googleapis.com/maps/api/staticmap?center=" + latitude + "," + longitude + "&zoom=13&size=" + size + "&markers=color:red|label:" + name + "|" + latitude + "," + longitude + "&sensor=false&key=" + GOOGLE_API_KEY;
+            return "https://maps.googleapis.com/maps/api/staticmap?center=" + latitude + "," + longitude + "&zoom=13&size=" + size + "&markers=color:red|label:" + Uri.EscapeDataString(name.EmptyIfNull()) + "|" + latitude + "," + longitude + "&sensor=false&key=" + GOOGLE_API_KEY;
         }
 
         /// <summary>

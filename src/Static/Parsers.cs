@@ -95,7 +95,10 @@ namespace WaypointMgr.Static
                     {
                         // Every .kml entry in the archive is parsed in turn, each tagged with the
                         // archive's file name.
-                        ParseKmlFileFromStream(destinationList, entry.Open(), fileName, waypointStore);
+                        using (Stream entryStream = entry.Open())
+                        {
+                            ParseKmlFileFromStream(destinationList, entryStream, fileName, waypointStore);
+                        }
                     }
                 }
             }
@@ -158,10 +161,11 @@ namespace WaypointMgr.Static
         {
             // The resource is looked up in the assembly that contains Waypoint.
             var assembly = typeof(Waypoint).GetTypeInfo().Assembly;
-            Stream stream = assembly.GetManifestResourceStream("WaypointMgr.TestFiles.sample1.gpx");
-
-            // The sample is parsed without a store, so it is only shown and never saved.
-            ParseGpxFileFromStream(ListToAppend, stream, "enmrtest.gpx", null);
+            using (Stream stream = assembly.GetManifestResourceStream("WaypointMgr.TestFiles.sample1.gpx"))
+            {
+                // The sample is parsed without a store, so it is only shown and never saved.
+                ParseGpxFileFromStream(ListToAppend, stream, "enmrtest.gpx", null);
+            }
         }
 
         public static Waypoint WaypointFromGpxWpt(XElement wpt, XNamespace ns, string fileName)
@@ -199,12 +203,12 @@ namespace WaypointMgr.Static
         {
             string nameStr = placemark.Element(ns + "name")?.Value;
             string descStr = placemark.Element(ns + "description")?.Value;
-            // KML coordinates read as "lon,lat[,alt]", so "8.5,47.3,400" yields "8.5" here and
-            // "47.3" below. Text without a comma throws, and the caller's catch skips that
-            // placemark.
+            // KML coordinates read as "lon,lat[,alt]", so "8.5,47.3,400" yields "8.5" here,
+            // "47.3" and "400" below. Text without a comma throws, and the caller's catch skips
+            // that placemark.
             string longStr = placemark.Element(ns + "Point")?.Element(ns + "coordinates")?.Value.Split(',')[0];
             string latStr = placemark.Element(ns + "Point")?.Element(ns + "coordinates")?.Value.Split(',')[1];
-            string elevStr = placemark.Element(ns + "altitude")?.Value;
+            string elevStr = placemark.Element(ns + "Point")?.Element(ns + "coordinates")?.Value.Split(',').ElementAtOrDefault(2);
 
             if (nameStr == null) { nameStr = "UNTITLED"; }
 
