@@ -203,12 +203,13 @@ namespace WaypointMgr.Static
         {
             string nameStr = placemark.Element(ns + "name")?.Value;
             string descStr = placemark.Element(ns + "description")?.Value;
-            // KML coordinates read as "lon,lat[,alt]", so "8.5,47.3,400" yields "8.5" here,
-            // "47.3" and "400" below. Text without a comma throws, and the caller's catch skips
-            // that placemark.
-            string longStr = placemark.Element(ns + "Point")?.Element(ns + "coordinates")?.Value.Split(',')[0];
-            string latStr = placemark.Element(ns + "Point")?.Element(ns + "coordinates")?.Value.Split(',')[1];
-            string elevStr = placemark.Element(ns + "Point")?.Element(ns + "coordinates")?.Value.Split(',').ElementAtOrDefault(2);
+            // KML coordinates read as "lon,lat[,alt]", so "8.5,47.3,400" yields longitude "8.5",
+            // latitude "47.3" and altitude "400". Text without a comma throws, and the caller's
+            // catch skips that placemark.
+            string[] coordinates = placemark.Element(ns + "Point")?.Element(ns + "coordinates")?.Value.Split(',');
+            string longStr = coordinates?[0];
+            string latStr = coordinates?[1];
+            string elevStr = coordinates?.ElementAtOrDefault(2);
 
             if (nameStr == null) { nameStr = "UNTITLED"; }
 
