@@ -169,7 +169,7 @@ namespace WaypointMgr.Pages {
 
         private void LoadMapButton_Clicked(object sender, EventArgs e) {
             LoadMapButton.Text = "Update Map";
-            StaticMapsImage.Source = ImageSource.FromUri(new Uri(GoogleMaps.GenerateMapsImageURL(EditLatitude.Text, EditLongitude.Text, EditName.Text, "640x640")));
+            StaticMapsImage.Source = ImageSource.FromUri(new Uri(GoogleMaps.GenerateMapsImageURL(EditLatitude.Text, EditLongitude.Text, EditName.Text, GoogleMaps.StaticMapImageSize.Large)));
             StaticMapsImage.IsVisible = true;
         }
     }

@@ -226,7 +226,7 @@ namespace WaypointMgr.Static
         /// "center=52.1,4.3&amp;zoom=13&amp;size=180x180&amp;markers=color:red|label:&lt;name&gt;|52.1,4.3".
         /// </summary>
         public static string GenerateMapsImageURL(string latitude, string longitude, string name, string size) {
-            return "https://maps.googleapis.com/maps/api/staticmap?center=" + latitude + "," + longitude + "&zoom=13&size=" + size + "&markers=color:red|label:" + Uri.EscapeDataString(name.EmptyIfNull()) + "|" + latitude + "," + longitude + "&sensor=false&key=" + GOOGLE_API_KEY;
+            return MAPS_URL_BASE + "center=" + latitude + "," + longitude + "&zoom=13&size=" + size + "&markers=color:red|label:" + Uri.EscapeDataString(name.EmptyIfNull()) + "|" + latitude + "," + longitude + "&sensor=false&key=" + GOOGLE_API_KEY;
         }
 
         /// <summary>

@@ -10,10 +10,10 @@ namespace WaypointMgr.Views
 			// default font.
 			switch (Device.RuntimePlatform)
 			{
-				case "iOS":
+				case Device.iOS:
 					FontFamily = "Ionicons";
 					break;
-				case "Android":
+				case Device.Android:
 					FontFamily = "ionicons.ttf#ionicons";
 					break;			
 			}
