@@ -46,7 +46,6 @@ namespace Xamarin.Essentials
     {
         public double Latitude { get; set; }
         public double Longitude { get; set; }
-        public double? Altitude { get; set; }
     }
 
     public static class Geolocation

@@ -155,12 +155,8 @@ namespace WaypointMgr.Pages {
                     return;
                 }
 
-                double latitude = location.Latitude;
-                double longitude = location.Longitude;
-                double altitude = location.Altitude.GetValueOrDefault();
-
-                EditLatitude.Text = latitude.ToString();
-                EditLongitude.Text = longitude.ToString();
+                EditLatitude.Text = location.Latitude.ToString();
+                EditLongitude.Text = location.Longitude.ToString();
 
                 // Refreshes the preview with the new coordinates; the handler ignores the sender.
                 LoadMapButton_Clicked(null, EventArgs.Empty);

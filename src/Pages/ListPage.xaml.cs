@@ -105,9 +105,9 @@ namespace WaypointMgr.Pages
         {
             if(Device.RuntimePlatform == Device.iOS)
             {
-                ((MenuItem)ToolbarItems[0]).Text = "Save All";
+                ToolbarItems[0].Text = "Save All";
                 ToolbarItems[0].Order = ToolbarItemOrder.Primary;
-                ((MenuItem)ToolbarItems[1]).Text = "Delete All";
+                ToolbarItems[1].Text = "Delete All";
                 ToolbarItems[1].Order = ToolbarItemOrder.Primary;
             }
         }

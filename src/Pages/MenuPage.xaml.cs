@@ -27,7 +27,7 @@ namespace WaypointMgr.Pages
             base.OnAppearing();
             // ItemsSource is set again on each appearance so that the list shows the current
             // App.Instance.RecentFiles collection when returning from another page.
-            RecentFilesList.ItemsSource = App.Instance.RecentFiles; ;
+            RecentFilesList.ItemsSource = App.Instance.RecentFiles;
             UpdateAds();
         }
 
@@ -94,8 +94,7 @@ namespace WaypointMgr.Pages
                     {
                         //iOS implements a similar method as its own separate dependency service to prevent crashing
                         var custom = DependencyService.Get<ICustomFilePicker>();
-                        var result = await custom.Current.PickFile();
-                        fileData = result;
+                        fileData = await custom.Current.PickFile();
                     }
                     // A null result means the picker was dismissed, so there is nothing to load.
                     if (fileData == null)
