@@ -171,18 +171,18 @@ namespace Xamarin.Forms.Platform.Headless
             public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
 
             // UriImageSource makes its cache folder when the type is first used; no image is loaded here.
-            public IIsolatedStorageFile GetUserStoreForApplication() => new AppStore(dataFolder);
+            public IIsolatedStorageFile GetUserStoreForApplication() => new IsolatedStorageFolder(dataFolder);
 
             public void OpenUriAction(Uri uri) => throw new NotSupportedException();
 
             public void QuitApplication() => throw new NotSupportedException();
         }
 
-        class AppStore : IIsolatedStorageFile
+        class IsolatedStorageFolder : IIsolatedStorageFile
         {
             readonly string root;
 
-            public AppStore(string root)
+            public IsolatedStorageFolder(string root)
             {
                 this.root = root;
             }

@@ -25,18 +25,18 @@ namespace WaypointMgr.Pages {
             NavigationPage myPointsNavPage = new NavigationPage(listPage);
 
             MenuPage menuPage = new MenuPage();
-            NavigationPage filePage = new NavigationPage(menuPage);
+            NavigationPage filesNavPage = new NavigationPage(menuPage);
 
             IapPage purchasePage = new IapPage();
-            NavigationPage iapPage = new NavigationPage(purchasePage);
+            NavigationPage purchaseNavPage = new NavigationPage(purchasePage);
 
             MyPointsNavPage = myPointsNavPage;
             MyPointsPage = listPage;
 
-            FilesNavPage = filePage;
+            FilesNavPage = filesNavPage;
             FilesPage = menuPage;
 
-            PurchaseNavPage = iapPage;
+            PurchaseNavPage = purchaseNavPage;
             PurchasePage = purchasePage;
 
             MainPreferencesPage = new PreferencesPage(App.Instance.CurrentPreferences);
